@@ -61,30 +61,12 @@ namespace Windows.Media.Control
         public Session? GetCurrentSession() => current;
     }
 
-    public sealed class GlobalSystemMediaTransportControlsSession
+    public sealed class GlobalSystemMediaTransportControlsSession(JsonNode player)
     {
         private readonly object gate = new();
-        private readonly string? title, artist, album;
-        private readonly TimeSpan start, end;
-        private readonly double? rate;
-        private readonly bool canPlay, canPause, canSeek;
-        private Status status;
-        private TimeSpan position;
+        private Status status = Enum.Parse<Status>((string?)player["status"] ?? nameof(Status.Stopped), ignoreCase: true);
+        private TimeSpan position = Time(player, "position");
         private DateTimeOffset updated = DateTimeOffset.Now;
-
-        private GlobalSystemMediaTransportControlsSession(JsonNode player)
-        {
-            SourceAppUserModelId = (string?)player["app"] ?? "";
-            (title, artist, album) = ((string?)player["title"], (string?)player["artist"], (string?)player["album"]);
-            status = Enum.Parse<Status>((string?)player["status"] ?? nameof(Status.Stopped), ignoreCase: true);
-            start = TimeSpan.FromSeconds((double?)player["start"] ?? 0);
-            end = TimeSpan.FromSeconds((double?)player["end"] ?? 0);
-            position = TimeSpan.FromSeconds((double?)player["position"] ?? 0);
-            rate = (double?)player["rate"];
-            canPlay = (bool?)player["canPlay"] ?? true;
-            canPause = (bool?)player["canPause"] ?? true;
-            canSeek = (bool?)player["canSeek"] ?? true;
-        }
 
         /// <summary>The player that media.json describes now, or null when there is none.</summary>
         internal static Session? Read()
@@ -93,7 +75,7 @@ namespace Windows.Media.Control
             catch (JsonException) { return null; } // caught halfway through being written
         }
 
-        public string SourceAppUserModelId { get; }
+        public string SourceAppUserModelId => (string?)player["app"] ?? "";
 
         // The title, artist and album of a player never change; a new media.json is a new session.
         public event TypedEventHandler<Session, MediaPropertiesChangedEventArgs>? MediaPropertiesChanged { add { } remove { } }
@@ -101,32 +83,36 @@ namespace Windows.Media.Control
         public event TypedEventHandler<Session, TimelinePropertiesChangedEventArgs>? TimelinePropertiesChanged;
 
         public Task<GlobalSystemMediaTransportControlsSessionMediaProperties> TryGetMediaPropertiesAsync() =>
-            Task.FromResult(new GlobalSystemMediaTransportControlsSessionMediaProperties(title, artist, album));
+            Task.FromResult(new GlobalSystemMediaTransportControlsSessionMediaProperties(
+                (string?)player["title"], (string?)player["artist"], (string?)player["album"]));
 
         public GlobalSystemMediaTransportControlsSessionPlaybackInfo GetPlaybackInfo()
         {
-            lock (gate) return new(status, rate, new(canPlay, canPause, canSeek));
+            lock (gate) return new(status, (double?)player["rate"], new(Can("canPlay"), Can("canPause"), Can("canSeek")));
         }
 
         public GlobalSystemMediaTransportControlsSessionTimelineProperties GetTimelineProperties()
         {
-            lock (gate) return new(start, end, position, updated);
+            lock (gate) return new(Time(player, "start"), Time(player, "end"), position, updated);
         }
 
-        public Task<bool> TryPlayAsync() => Change(canPlay, () => status = Status.Playing, timeline: false);
-        public Task<bool> TryPauseAsync() => Change(canPause, () => status = Status.Paused, timeline: false);
+        public Task<bool> TryPlayAsync() => Change("canPlay", () => status = Status.Playing, timeline: false);
+        public Task<bool> TryPauseAsync() => Change("canPause", () => status = Status.Paused, timeline: false);
         public Task<bool> TryTogglePlayPauseAsync() => status == Status.Playing ? TryPauseAsync() : TryPlayAsync();
         public Task<bool> TryChangePlaybackPositionAsync(long ticks) =>
-            Change(canSeek, () => position = TimeSpan.FromTicks(ticks), timeline: true);
+            Change("canSeek", () => position = TimeSpan.FromTicks(ticks), timeline: true);
+
+        private static TimeSpan Time(JsonNode player, string name) => TimeSpan.FromSeconds((double?)player[name] ?? 0);
+        private bool Can(string flag) => (bool?)player[flag] ?? true;
 
         /// <summary>The timeline is first brought to where the player has got to, then changed.</summary>
-        private Task<bool> Change(bool enabled, Action change, bool timeline)
+        private Task<bool> Change(string flag, Action change, bool timeline)
         {
-            if (!enabled) return Task.FromResult(false);
+            if (!Can(flag)) return Task.FromResult(false);
             lock (gate)
             {
                 var now = DateTimeOffset.Now;
-                if (status == Status.Playing) position += (now - updated) * (rate ?? 1);
+                if (status == Status.Playing) position += (now - updated) * ((double?)player["rate"] ?? 1);
                 updated = now;
                 change();
             }

@@ -9,9 +9,7 @@ namespace NAudio.Wave;
 public class WasapiLoopbackCapture : IWaveIn
 {
     private readonly WaveFileReader? speakers = File.Exists(Desktop.Path("speakers.wav")) ? new WaveFileReader(Desktop.Path("speakers.wav")) : null;
-    private readonly Stopwatch clock = new();
-    private Timer? timer;
-    private long sent;
+    private Thread? player;
 
     public WasapiLoopbackCapture() => WaveFormat = speakers?.WaveFormat ?? WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
 
@@ -19,35 +17,29 @@ public class WasapiLoopbackCapture : IWaveIn
     public event EventHandler<WaveInEventArgs>? DataAvailable;
     public event EventHandler<StoppedEventArgs>? RecordingStopped;
 
+    // Like the real capture, it plays on a thread of its own, which runs until it is no longer the player.
     public void StartRecording()
     {
-        lock (clock)
-        {
-            clock.Restart();
-            sent = 0;
-            timer = new Timer(_ => Deliver(), null, 100, 100);
-        }
+        player = new Thread(Play) { IsBackground = true };
+        player.Start();
     }
 
     public void StopRecording()
     {
-        if (Interlocked.Exchange(ref timer, null) is not { } stopped) return;
-        stopped.Dispose();
+        if (Interlocked.Exchange(ref player, null) is null) return;
         RecordingStopped?.Invoke(this, new StoppedEventArgs());
     }
 
-    public void Dispose()
-    {
-        StopRecording();
-        speakers?.Dispose();
-    }
+    public void Dispose() => StopRecording();
 
-    /// <summary>Delivers the whole frames that have played since the last delivery.</summary>
-    private void Deliver()
+    /// <summary>Every 100 ms, delivers the whole frames that have played since the last delivery.</summary>
+    private void Play()
     {
-        lock (clock)
+        var clock = Stopwatch.StartNew();
+        long sent = 0;
+        while (player == Thread.CurrentThread)
         {
-            if (timer is null) return;
+            Thread.Sleep(100);
             var due = (long)(clock.Elapsed.TotalSeconds * WaveFormat.AverageBytesPerSecond) / WaveFormat.BlockAlign * WaveFormat.BlockAlign;
             var buffer = new byte[due - sent];
             sent = due;
