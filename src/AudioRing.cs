@@ -82,7 +82,7 @@ internal sealed class AudioRing : IDisposable
         Directory.CreateDirectory(ClipFolder);
         var path = Path.Combine(ClipFolder, $"{Guid.NewGuid():N}.wav");
         using (var writer = new WaveFileWriter(path, format)) writer.Write(clip, 0, clip.Length);
-        return new JsonObject { ["path"] = path, ["seconds"] = Math.Round(clip.Length / (double)format.AverageBytesPerSecond, 2) };
+        return new JsonObject { ["path"] = path, ["seconds"] = Math.Round(Seconds(clip.Length), 2) };
     }
 
     public void Dispose()
