@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace IxmeMex.Tests;
 
 public class MediaTests
@@ -60,9 +62,13 @@ public class MediaTests
     {
         using var app = new Started();
         app["media.json"] = """{"app":"a","status":"Playing","end":200,"position":30,"rate":2}""";
+        var started = Stopwatch.StartNew();
         app.Start();
+        var ready = Stopwatch.StartNew();
         Thread.Sleep(500);
-        Assert.InRange((double)app.Result("media.get")!["position"]!, 31, 33);
+        // media.json was read before ready, so at rate 2 the position has moved on by twice that time at least.
+        var least = 30 + 2 * ready.Elapsed.TotalSeconds - 0.01;
+        Assert.InRange((double)app.Result("media.get")!["position"]!, least, 30 + 2 * started.Elapsed.TotalSeconds);
 
         foreach (var (id, name) in new[] { ("308046B0AF4A39CB", "Firefox"), ("Player_x1!App", "Player"), ("tool.EXE", "tool") })
         {
