@@ -21,7 +21,6 @@ namespace IxmeMex;
 internal static partial class Selection
 {
     private const int TextPatternId = 10014;
-    private const int ParagraphUnit = 4;
     private const int RetryDelayMs = 350;
 
     [GeneratedRegex(@"\s+")]
